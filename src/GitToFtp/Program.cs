@@ -2,6 +2,7 @@ using FluentFTP;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Timers;
 using YamlDotNet.Serialization;
 
@@ -71,8 +72,8 @@ namespace GitToFtp
                 Push();
             }
 
-            // The timer fires on a thread-pool thread, so Loop and a console "push" can run Push
-            // at the same time.
+            // The timer fires on a thread-pool thread; Push is synchronized, so Loop and a console
+            // "push" take turns.
             Timer timer = new Timer(config.update_time * 1000);
             timer.Elapsed += Loop;
             timer.AutoReset = true;
@@ -143,6 +144,7 @@ namespace GitToFtp
 
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         static void Push()
         {
 
@@ -157,7 +159,8 @@ namespace GitToFtp
 
             // If path_to_data is empty, the whole clone is uploaded, including .git, and this
             // removes it afterward.
-            ftpClient.DeleteDirectory(config.path_to_datapack + "/.git");
+            if (ftpClient.DirectoryExists(config.path_to_datapack + "/.git"))
+                ftpClient.DeleteDirectory(config.path_to_datapack + "/.git");
 
             foreach (FtpResult result in ftpUploads)
             {
@@ -176,7 +179,7 @@ namespace GitToFtp
 
         static void State()
         {
-            Console.WriteLine("Last Merge Results: " + results?.ToString());
+            Console.WriteLine("Last Merge Results: " + results?.Status);
             Console.WriteLine("Last Push to FTP: " + (DateTime.Now - last_push).ToString());
             Console.WriteLine("FTP Status: Connected = " + ftpClient.IsConnected);
         }
