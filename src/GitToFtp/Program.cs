@@ -104,6 +104,7 @@ namespace GitToFtp
                             );
                         continue;
                     case "push":
+                        last_push = DateTime.Now;
                         Push();
                         continue;
                     case "state":
