@@ -91,6 +91,10 @@ namespace GitToFtp
                 {
                     case "stop":
                         return;
+                    case null:
+                        // Standard input has ended; Main waits here so the timer keeps polling.
+                        System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+                        continue;
 
                     case "uptime":
                         Console.WriteLine(DateTime.Now - startTime);
